@@ -18,7 +18,7 @@ public sealed class InventoryRepository
     /// </summary>
     public long StartSession(long warehouseId)
     {
-        string number = DatabaseService.NewNumber("INV", useUtcDay: true);
+        string number = DatabaseService.NewNumber("INV", milliseconds: true);
         using SqliteConnection connection = _database.OpenConnection();
         using SqliteTransaction transaction = connection.BeginTransaction();
 

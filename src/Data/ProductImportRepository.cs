@@ -158,7 +158,7 @@ WHERE Id = $id;";
 
         foreach (ImportRowPlan row in plan.Rows)
         {
-            if (row.Action == ImportRowAction.Create)
+            if (row.Action == ImportRowAction.Add)
             {
                 // Deletes the barcode link only where its current owner is inactive. This frees
                 // the code before the new product takes it, and a barcode held by an active

@@ -338,7 +338,7 @@ public static class ProductImportService
                     plan.NewCategories.Add(category);
                 plan.Rows.Add(new ImportRowPlan
                 {
-                    RowNumber = row.Number, Action = apply ? ImportRowAction.Update : ImportRowAction.Skipped,
+                    RowNumber = row.Number, Action = apply ? ImportRowAction.Update : ImportRowAction.SkipExisting,
                     Name = name, Sku = sku, Barcode = barcode, ExistingId = existingId,
                     Category = category.Length > 0 ? category : null,
                     Variant = variant.Length > 0 ? variant : null,

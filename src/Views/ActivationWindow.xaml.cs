@@ -95,9 +95,9 @@ public partial class ActivationWindow : Window
     {
         var result = _service.Activate(KeyBox.Text, out var status);
         _status = status;
-        // Ok alone is not enough: the returned status must also be operational. Otherwise the
+        // Valid alone is not enough: the returned status must also be operational. Otherwise the
         // attempt falls through and is shown as an error.
-        if (result == LicenseKeyResult.Ok && status.IsOperational)
+        if (result == LicenseKeyResult.Valid && status.IsOperational)
         {
             MessageBox.Show(this, LocalizationService.Get("License.Activated"),
                 LocalizationService.Get("License.Title"), MessageBoxButton.OK, MessageBoxImage.Information);
@@ -105,7 +105,7 @@ public partial class ActivationWindow : Window
             return;
         }
 
-        // Any result not listed here, including Ok with a blocked status, is reported as an
+        // Any result not listed here, including Valid with a blocked status, is reported as an
         // invalid key.
         ErrorText.Text = LocalizationService.Get(result switch
         {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using QuaneZa.Data;
-using QuaneZa.Helpers;
 using QuaneZa.Models;
 using QuaneZa.Services;
 using Microsoft.Win32;

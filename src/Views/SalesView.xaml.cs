@@ -884,7 +884,7 @@ public partial class SalesView : UserControl, INotifyPropertyChanged
         try
         {
             // Returns the number of the created return document, which is shown in the toast.
-            var number = _returnsRepository.CreateReturn(_detailSale, _detailRefundMethod);
+            var number = _returnsRepository.CreateReturn(_detailSale, _detailRefundMethod, null);
 
             SoundService.PlaySuccess();
             ToastRequested?.Invoke(this, LocalizationService.Format("Returns.Completed", number));
