@@ -15,4 +15,6 @@ public sealed class AppNotificationItem
     public string ActionPage { get; init; } = string.Empty;
     public long SortValue { get; init; }
     public bool IsRead { get; set; }
+
+    public string TitleText => Services.LocalizationService.Get(TitleKey);
 }
