@@ -223,6 +223,10 @@ LIMIT 300;
             warehouseId = read.GetInt64(6);
             salePaymentMethod = read.GetString(7);
         }
+        // A refund "to card" goes back to the card the sale was paid with, so that card's shift
+        // balance drops by it.
+        if (refundMethod == "Card" && PaymentMethodService.IsCard(salePaymentMethod))
+            refundMethod = salePaymentMethod;
 
         var lineValues = new List<(ReturnLineItem Line, long ProductId, long Price, int Quantity)>();
         foreach (var line in lines)

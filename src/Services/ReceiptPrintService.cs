@@ -144,9 +144,8 @@ public static class ReceiptPrintService
             TextAlignment = TextAlignment.Right,
             Margin = new Thickness(0, 4, 0, 2)
         });
-        // Any payment method other than "Card" or "Debt", including unknown values, prints as
-        // cash.
-        doc.Blocks.Add(Line(LocalizationService.Get(paymentMethod == "Card" ? "Sales.Card" : paymentMethod == "Debt" ? "Sales.Debt" : "Sales.Cash")));
+        // Cards print under their own names; unknown values print as cash.
+        doc.Blocks.Add(Line(PaymentMethodService.GetDisplayName(paymentMethod)));
         // The null-conditional comparison is false when saleInfo is null, so test receipts never
         // show earned bonus.
         if (saleInfo?.BonusEarnedPoints > 0) doc.Blocks.Add(Line($"{LocalizationService.Get("Receipt.BonusEarned")}: +{saleInfo.BonusEarnedPoints}"));
