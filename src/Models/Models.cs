@@ -45,6 +45,7 @@ public sealed record ReturnHistoryItem(
 {
     public string DateText => CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
     public string TotalText => CurrencyService.Format(Total);
+    public string RefundText => PaymentMethodService.GetDisplayName(RefundMethod);
 }
 
 public sealed record SaleLineData(int ProductId, int Quantity, decimal UnitPrice);
