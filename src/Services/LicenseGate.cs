@@ -45,9 +45,10 @@ public static class LicenseGate
         try
         {
             if (_service is null) return false;
-            if (_service.Evaluate().State == LicenseState.Licensed) return true;
+            var status = _service.Evaluate();
+            if (status.State == LicenseState.Licensed) return true;
 
-            var window = new ActivationWindow(_service, _service.Evaluate())
+            var window = new ActivationWindow(_service, status)
             {
                 // There is no owner yet at the start.
                 WindowStartupLocation = WindowStartupLocation.CenterScreen
