@@ -186,6 +186,7 @@ public sealed class StockMovementRecord
         "TransferIn" => "Warehouse.MovementTransferIn",
         "TransferOut" => "Warehouse.MovementTransferOut",
         "Inventory" => "Warehouse.MovementInventory",
+        "Return" => "Warehouse.MovementReturn",
         _ => "Warehouse.MovementAdjustment"
     });
     public string DateText => CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm");

@@ -66,9 +66,9 @@ VALUES ($fileName, CURRENT_TIMESTAMP, $isAutomatic);";
         {
             Directory.CreateDirectory(directory);
             File.Copy(item.FilePath, Path.Combine(directory, item.FileName), overwrite: true);
-            // Names carry a sortable timestamp, so descending order keeps the newest
-            // RetentionCount copies in the external folder too.
-            foreach (var file in new DirectoryInfo(directory).GetFiles("QUANEZA_*.db").OrderByDescending(x => x.Name).Skip(RetentionCount))
+            // Ordered by write time, not name, so the newest RetentionCount copies stay in the
+            // external folder too whatever their names.
+            foreach (var file in new DirectoryInfo(directory).GetFiles("QUANEZA_*.db").OrderByDescending(x => x.LastWriteTimeUtc).Skip(RetentionCount))
                 try { file.Delete(); } catch (Exception ex) { AppLog.Write("Backup.ExternalCleanup", ex, file.FullName); }
         }
         catch (Exception ex) { LastExternalCopyError = ex.Message; AppLog.Write("Backup.External", ex, directory); }
@@ -77,8 +77,7 @@ VALUES ($fileName, CURRENT_TIMESTAMP, $isAutomatic);";
     private BackupFileItem CreateBackupCore(string tag, bool cleanup)
     {
         Directory.CreateDirectory(BackupDirectory);
-        // The tag goes before the timestamp, so tagged names such as prerestore_ sort after plain
-        // ones in name order.
+        // The tag goes before the timestamp, so cleanup orders copies by time rather than by name.
         string target = Path.Combine(BackupDirectory, $"QUANEZA_{tag}{DateTime.Now:yyyyMMdd_HHmmssfff}.db");
         using var source = DatabaseService.Instance.OpenConnection();
         var targetBuilder = new SqliteConnectionStringBuilder { DataSource = target, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false };
@@ -151,7 +150,7 @@ VALUES ($fileName, CURRENT_TIMESTAMP, $isAutomatic);";
     private void CleanupOldBackups()
     {
         // ToArray snapshots the list before deleting; per-file failures are logged and skipped.
-        foreach (var old in new DirectoryInfo(BackupDirectory).GetFiles("QUANEZA_*.db").OrderByDescending(x => x.Name).Skip(RetentionCount).ToArray())
+        foreach (var old in new DirectoryInfo(BackupDirectory).GetFiles("QUANEZA_*.db").OrderByDescending(x => x.LastWriteTimeUtc).Skip(RetentionCount).ToArray())
             try { old.Delete(); } catch (Exception ex) { AppLog.Write("Backup.Cleanup", ex, old.FullName); }
     }
 

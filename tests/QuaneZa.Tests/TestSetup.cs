@@ -14,7 +14,8 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void Initialize()
     {
-        Directory.CreateDirectory(Root);
+        // LocalApplicationData resolves to "" unless its folder exists.
+        Directory.CreateDirectory(Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         DatabaseService.OverrideInstance(new DatabaseService(Path.Combine(Root, "Data")));
         DatabaseService.Instance.Initialize();
