@@ -145,8 +145,12 @@ public partial class MainWindow : Window
             case "dashboard": return new DashboardView();
             case "cashshift": { var v = new CashShiftView(); v.ToastRequested += ShowToast; return v; }
             case "sales": { var v = new SalesView(); v.ToastRequested += ShowToast; return v; }
+            case "returns": { var v = new ReturnsView(); v.ToastRequested += ShowToast; return v; }
             case "promotions": { var v = new PromotionsView(); v.ToastRequested += ShowToast; return v; }
+            case "products": { var v = new ProductsView(); v.ToastRequested += ShowToast; return v; }
+            case "purchases": { var v = new PurchasesView(); v.ToastRequested += ShowToast; return v; }
             case "warehouse": { var v = new WarehouseView(); v.ToastRequested += ShowToast; return v; }
+            case "inventory": { var v = new InventoryView(); v.ToastRequested += ShowToast; return v; }
             case "customers": { var v = new CustomersView(); v.ToastRequested += ShowToast; return v; }
             case "suppliers": { var v = new SuppliersView(); v.ToastRequested += ShowToast; return v; }
             case "debts": { var v = new SupplierDebtsView(); v.ToastRequested += ShowToast; return v; }
