@@ -1,6 +1,11 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
 
 namespace QuaneZa.Services;
 
@@ -53,20 +58,41 @@ public static class LicenseCodec
         return string.Join('-', Enumerable.Range(0, hex.Length / 4).Select(i => hex.Substring(i * 4, 4)));
     }
 
-    /// <summary>Loads a P-256 public key from base64 SubjectPublicKeyInfo; throws FormatException or CryptographicException.</summary>
+    /// <summary>
+    /// Loads a P-256 public key from base64 SubjectPublicKeyInfo; throws FormatException or
+    /// CryptographicException. The signature check runs in BouncyCastle rather than in Windows' CNG,
+    /// whose ECC key import is missing from some Windows environments (Wine among them), where the
+    /// trial could then never start.
+    /// </summary>
     public static ECDsa LoadPublicKey(string base64)
     {
-        var key = ECDsa.Create();
-        try
+        AsymmetricKeyParameter key;
+        try { key = PublicKeyFactory.CreateKey(Convert.FromBase64String(base64.Trim())); }
+        catch (Exception exception) when (exception is not FormatException)
         {
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(base64.Trim()), out _);
-            return key;
+            throw new CryptographicException("Not a public key.", exception);
         }
-        catch
+        return key is ECPublicKeyParameters { Parameters.Curve.FieldSize: 256 } ec
+            ? new P256Verifier(ec)
+            : throw new CryptographicException("Not a P-256 public key.");
+    }
+
+    /// <summary>Verifies IEEE P1363 (r || s) signatures of a P-256 key; it cannot sign.</summary>
+    private sealed class P256Verifier : ECDsa
+    {
+        private readonly ECDsaSigner _signer = new();
+
+        public P256Verifier(ECPublicKeyParameters key)
         {
-            key.Dispose();
-            throw;
+            _signer.Init(false, key);
+            KeySizeValue = 256;
         }
+
+        public override byte[] SignHash(byte[] hash) => throw new NotSupportedException();
+
+        public override bool VerifyHash(byte[] hash, byte[] signature) =>
+            signature.Length == 64
+            && _signer.VerifySignature(hash, new BigInteger(1, signature, 0, 32), new BigInteger(1, signature, 32, 32));
     }
 
     /// <summary>A pasted key brings spaces and line breaks; none of them belongs to the key.</summary>
