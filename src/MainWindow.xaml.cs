@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     private void Theme_Changed(object? sender, EventArgs e) => Dispatcher.Invoke(() =>
     {
         WindowBackdropService.Apply(this);
-        if (PageHost.Content is FrameworkElement page) ThemeService.NormalizeVisualTree(page);
+        ThemeService.NormalizeVisualTree(this);
         HighlightNavigation();
     });
 
@@ -92,6 +92,7 @@ public partial class MainWindow : Window
             NavPanel.Children.Add(new Separator { Margin = new Thickness(0, 12, 0, 4) });
             NavPanel.Children.Add(NavButton(SettingsPage, "Nav.Settings"));
         }
+        ThemeService.NormalizeVisualTree(this);
         HighlightNavigation();
     }
 
