@@ -18,6 +18,7 @@ public partial class LoginWindow : Window
     public LoginWindow()
     {
         InitializeComponent();
+        ThemeService.NormalizeVisualTree(this);
         var users = UserSessionService.GetActiveUsers();
         UsersList.ItemsSource = users;
         UsersList.SelectedIndex = users.Count > 0 ? 0 : -1;
