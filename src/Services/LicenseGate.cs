@@ -53,6 +53,7 @@ public static class LicenseGate
                 // There is no owner yet at the start.
                 WindowStartupLocation = WindowStartupLocation.CenterScreen
             };
+            ThemeService.NormalizeVisualTree(window);
             return window.ShowDialog() == true && _service.Evaluate().IsOperational;
         }
         catch (Exception exception)
@@ -71,6 +72,7 @@ public static class LicenseGate
             window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         else
             window.Owner = owner;
+        ThemeService.NormalizeVisualTree(window);
         window.ShowDialog();
     }
 
