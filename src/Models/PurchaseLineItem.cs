@@ -10,6 +10,7 @@ namespace QuaneZa.Models;
 public sealed class PurchaseLineItem : INotifyPropertyChanged
 {
     private decimal _unitCost;
+    private string? _unitCostText;
     private int _quantity = 1;
 
     public PurchaseLineItem(ProductItem product)
@@ -70,6 +71,7 @@ public sealed class PurchaseLineItem : INotifyPropertyChanged
                 return;
             }
             _unitCost = normalized;
+            _unitCostText = null;
             OnPropertyChanged(nameof(UnitCost));
             OnPropertyChanged(nameof(UnitCostText));
             OnPropertyChanged(nameof(LineTotal));
@@ -79,15 +81,22 @@ public sealed class PurchaseLineItem : INotifyPropertyChanged
 
     public string UnitCostText
     {
-        // Always shown with two decimals in the current culture, for example "12,50" in a
-        // comma-decimal culture.
-        get => UnitCost.ToString("0.00", CultureInfo.CurrentCulture);
+        // A cost set in code is shown with two decimals in the current culture, for example
+        // "12,50" in a comma-decimal culture. Typed text is given back as typed: the box reads the
+        // value again after each keystroke, and "12," turned into "12,00" would put the next digit
+        // before the decimals.
+        get => _unitCostText ?? UnitCost.ToString("0.00", CultureInfo.CurrentCulture);
         set
         {
-            if (TryParseDecimal(value, out var price))
+            _unitCostText = value;
+            if (!TryParseDecimal(value, out var price) || Math.Max(0m, price) == _unitCost)
             {
-                UnitCost = price;
+                return;
             }
+            _unitCost = Math.Max(0m, price);
+            OnPropertyChanged(nameof(UnitCost));
+            OnPropertyChanged(nameof(LineTotal));
+            OnPropertyChanged(nameof(LineTotalText));
         }
     }
 
@@ -96,11 +105,12 @@ public sealed class PurchaseLineItem : INotifyPropertyChanged
 
     /// <summary>
     /// Tries the current culture first, then invariant with commas turned into dots, so both "12,5"
-    /// and "12.5" read as 12.5.
+    /// and "12.5" read as 12.5. Group separators are not allowed, or the current culture would read
+    /// "12,5" (dot cultures) or "12.5" (az-AZ) as 125.
     /// </summary>
     private static bool TryParseDecimal(string? text, out decimal value)
     {
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
         {
             return true;
         }

@@ -74,6 +74,27 @@ public class StockTests
         Assert.Equal(27m, new SupplierDebtRepository(Db).GetDebts().Single(x => x.SupplierId == supplier.Id).Debt);
     }
 
+    [Theory]
+    [InlineData("en-US")]
+    [InlineData("az-Latn-AZ")]
+    public void Typed_purchase_cost_takes_a_comma_or_a_dot_as_the_decimal_mark(string culture)
+    {
+        var saved = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture);
+        try
+        {
+            var line = Line(Product(9m, 0), 2, 1m);
+            line.UnitCostText = "12,5";
+            Assert.Equal((12.5m, 25m), (line.UnitCost, line.LineTotal));
+            line.UnitCostText = "7.25";
+            Assert.Equal(7.25m, line.UnitCost);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = saved;
+        }
+    }
+
     [Fact]
     public void Stock_moves_between_warehouses()
     {
