@@ -342,6 +342,8 @@ namespace QuaneZa.Views
             {
                 Owner = Window.GetWindow(this)
             }.ShowDialog();
+            // A cost corrected in the journal changes today's total.
+            UpdateSummary();
         }
     }
 }
