@@ -30,6 +30,8 @@ public partial class MainWindow : Window
 
         UserSessionService.CurrentUserChanged += Session_Changed;
         RolePermissionService.PermissionsChanged += Session_Changed;
+        // The header's role name is plain text, so it is written again in the new language.
+        LocalizationService.LanguageChanged += Session_Changed;
         ThemeService.ThemeChanged += Theme_Changed;
         SourceInitialized += (_, _) => WindowBackdropService.Apply(this);
         _lockTimer.Tick += (_, _) => CheckAutoLock();
@@ -39,6 +41,7 @@ public partial class MainWindow : Window
             _lockTimer.Stop();
             UserSessionService.CurrentUserChanged -= Session_Changed;
             RolePermissionService.PermissionsChanged -= Session_Changed;
+            LocalizationService.LanguageChanged -= Session_Changed;
             ThemeService.ThemeChanged -= Theme_Changed;
         };
     }

@@ -46,6 +46,7 @@ namespace QuaneZa.Views
             LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
             ReloadSuppliers();
             ReloadWarehouses();
+            UpdateSelectedSupplierText();
             SetPaymentMode("Paid");
             UpdateSummary();
             UpdateTotals();
