@@ -90,6 +90,26 @@ public class AdminTests
         Refused("LAST_ACTIVE_ADMIN", () => users.Update(admin.Id, admin.DisplayName, "Manager", true));
     }
 
+    [Theory]
+    [InlineData("Cashier", "cashshift", "dashboard")]
+    [InlineData("Manager", "dashboard", "settings")]
+    [InlineData("Admin", "dashboard", null)]
+    public void Navigation_offers_each_role_its_own_pages(string role, string firstPage, string? shut)
+    {
+        // The main window lists the pages CanAccessPage allows, opens the first, and shows
+        // Settings only where CanAccessPage("settings") allows.
+        var users = new UserRepository(Db);
+        var id = users.Add(role + " " + Tag(), role, "2468", true);
+        try
+        {
+            Assert.True(UserSessionService.TrySwitch(id, "2468"));
+            Assert.Equal(firstPage, RolePermissionService.Pages.First(p => UserSessionService.CanAccessPage(p.Code)).Code);
+            Assert.Equal(role == "Admin", UserSessionService.CanAccessPage("settings"));
+            if (shut is not null) Assert.False(UserSessionService.CanAccessPage(shut));
+        }
+        finally { UserSessionService.Clear(); }
+    }
+
     [Fact]
     public void Role_permissions_override_the_defaults_until_reset()
     {
