@@ -257,8 +257,9 @@ public sealed class DashboardRepository
             var label = LocalizationService.Get(reader.GetString(4) == "Withdrawal" ? "CashShift.Withdrawal" : "CashShift.Expense");
             var comment = reader.GetString(1);
             // When neither note nor category is set, the movement type label stands in as the
-            // description.
+            // description; a stored category code is shown by its name.
             if (comment.Length == 0) comment = label;
+            else if (CashMovementCategories.Codes.Contains(comment)) comment = CashMovementCategories.DisplayName(comment);
             rows.Add(new DashboardDetailRow(reader.GetString(0), comment,
                 label + " · " + PaymentMethodService.GetDisplayName(reader.GetString(2)),
                 reader.GetInt64(3) / 100m));
