@@ -88,16 +88,15 @@ public partial class ReturnsView : UserControl
 
     private void UpdatePeriodButtons()
     {
-        var selected = (Brush)FindResource("InfoSurfaceStrongBrush");
-        var normal = (Brush)FindResource("SurfaceMutedBrush");
-        var border = (Brush)FindResource("PrimaryBrush");
-        var normalBorder = (Brush)FindResource("InputBorderBrush");
         foreach (var button in new[] { TodayButton, WeekButton, MonthButton })
-        {
-            var active = Equals(button.Tag, _period);
-            button.Background = active ? selected : normal;
-            button.BorderBrush = active ? border : normalBorder;
-        }
+            Mark(button, Equals(button.Tag, _period));
+    }
+
+    /// <summary>Draws a period or refund choice as chosen or not, in the theme's colours.</summary>
+    private void Mark(Button button, bool active)
+    {
+        button.Background = (Brush)FindResource(active ? "InfoSurfaceStrongBrush" : "SurfaceMutedBrush");
+        button.BorderBrush = (Brush)FindResource(active ? "PrimaryBrush" : "InputBorderBrush");
     }
 
     private void SaleRow_Click(object sender, MouseButtonEventArgs e)
@@ -176,14 +175,8 @@ public partial class ReturnsView : UserControl
 
     private void UpdateRefundVisuals()
     {
-        var selected = (Brush)FindResource("InfoSurfaceStrongBrush");
-        var normal = (Brush)FindResource("SurfaceMutedBrush");
-        var border = (Brush)FindResource("PrimaryBrush");
-        var normalBorder = (Brush)FindResource("InputBorderBrush");
-        CashRefundButton.Background = _refundMethod == "Cash" ? selected : normal;
-        CashRefundButton.BorderBrush = _refundMethod == "Cash" ? border : normalBorder;
-        CardRefundButton.Background = _refundMethod == "Card" ? selected : normal;
-        CardRefundButton.BorderBrush = _refundMethod == "Card" ? border : normalBorder;
+        Mark(CashRefundButton, _refundMethod == "Cash");
+        Mark(CardRefundButton, _refundMethod == "Card");
     }
 
     private void UpdateReturnTotal()
