@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         SecurityService.RecordActivity();
         RefreshShell();
 
-        UserSessionService.CurrentUserChanged += Session_Changed;
+        UserSessionService.CurrentUserChanged += User_Changed;
         RolePermissionService.PermissionsChanged += Session_Changed;
         // The header's role name is plain text, so it is written again in the new language.
         LocalizationService.LanguageChanged += Session_Changed;
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             _lockTimer.Stop();
-            UserSessionService.CurrentUserChanged -= Session_Changed;
+            UserSessionService.CurrentUserChanged -= User_Changed;
             RolePermissionService.PermissionsChanged -= Session_Changed;
             LocalizationService.LanguageChanged -= Session_Changed;
             ThemeService.ThemeChanged -= Theme_Changed;
@@ -47,6 +47,13 @@ public partial class MainWindow : Window
     }
 
     private void Session_Changed(object? sender, EventArgs e) => Dispatcher.Invoke(RefreshShell);
+
+    /// <summary>A sign-out, by Switch user or by a restore, is followed by the sign-in dialog.</summary>
+    private void User_Changed(object? sender, EventArgs e)
+    {
+        Session_Changed(sender, e);
+        if (UserSessionService.CurrentUser is null) Dispatcher.BeginInvoke(AskForUser);
+    }
 
     private void Theme_Changed(object? sender, EventArgs e) => Dispatcher.Invoke(() =>
     {
@@ -196,10 +203,11 @@ public partial class MainWindow : Window
 
     private void Notifications_Click(object sender, RoutedEventArgs e) => Navigate("notifications");
 
-    /// <summary>Signs the user out and asks for the next one; cancelling the dialog closes the program.</summary>
-    private void SwitchUser_Click(object sender, RoutedEventArgs e)
+    private void SwitchUser_Click(object sender, RoutedEventArgs e) => UserSessionService.Clear();
+
+    /// <summary>Asks for the next user; cancelling the dialog closes the program.</summary>
+    private void AskForUser()
     {
-        UserSessionService.Clear();
         var login = new LoginWindow { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         if (!(login.ShowDialog() ?? false)) Close();
     }

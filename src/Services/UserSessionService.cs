@@ -18,12 +18,12 @@ public static class UserSessionService
 
     /// <summary>
     /// Startup always begins signed out, and the stored user id is overwritten with an empty value.
+    /// After a restore this signs the user out, so the open windows are told as by Clear.
     /// </summary>
     public static void Initialize()
     {
         Repository.EnsureDefaultAdmin();
-        CurrentUser = null;
-        PersistCurrentUser();
+        Clear();
     }
 
     public static void Clear()

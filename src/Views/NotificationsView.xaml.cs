@@ -29,15 +29,14 @@ public partial class NotificationsView : UserControl
     {
         if (sender is not Button { Tag: AppNotificationItem item }) return;
         _repository.MarkRead(item.Key);
-        if (UserSessionService.CanAccessPage(item.ActionPage))
-            NavigateRequested?.Invoke(this, item.ActionPage);
-        else
-            Refresh();
+        // Where the role may not open that page, this one opens afresh so the header count follows.
+        NavigateRequested?.Invoke(this, UserSessionService.CanAccessPage(item.ActionPage) ? item.ActionPage : "notifications");
     }
 
     private void MarkAllRead_Click(object sender, RoutedEventArgs e)
     {
         _repository.MarkAllRead();
-        Refresh();
+        // Opening the page afresh lets the main window count the unread ones again.
+        NavigateRequested?.Invoke(this, "notifications");
     }
 }

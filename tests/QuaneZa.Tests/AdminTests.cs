@@ -80,6 +80,15 @@ public class AdminTests
             Assert.True(UserSessionService.CanAccessPage("sales"));
             Assert.False(UserSessionService.CanAccessPage("reports"));
             Assert.Contains(new AuditRepository(Db).GetRecent(name, "Security"), x => x.ActionCode == "Login" && x.UserName == name);
+
+            // A restore ends in Initialize, which must tell the main window that nobody is signed in.
+            var told = 0;
+            EventHandler count = (_, _) => told++;
+            UserSessionService.CurrentUserChanged += count;
+            UserSessionService.Initialize();
+            UserSessionService.CurrentUserChanged -= count;
+            Assert.Equal(1, told);
+            Assert.Null(UserSessionService.CurrentUser);
         }
         finally { UserSessionService.Clear(); }
 
