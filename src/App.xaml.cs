@@ -7,6 +7,7 @@ public partial class App : Application
 {
     private static System.Threading.Mutex? _singleInstanceMutex;
     private static bool _ownsMutex;
+    private static bool _databaseReady;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -58,7 +59,7 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, args) => Services.AppLog.Write("Domain.Unhandled", args.ExceptionObject as Exception);
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => Services.AppLog.Write("Task.Unobserved", args.Exception);
         // A database failure stops startup before any service or window depends on the database.
-        try { Data.DatabaseService.Instance.Initialize(); }
+        try { Data.DatabaseService.Instance.Initialize(); _databaseReady = true; }
         catch (Exception ex)
         {
             Services.AppLog.Write("Database.Initialize", ex);
@@ -114,11 +115,15 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        try { Services.BackupService.Instance.CreateAutomaticBackupIfEnabled(); }
-        catch (Exception ex) { Services.AppLog.Write("Backup.OnExit", ex); }
-        // Blocks the UI thread until the report finishes, so the mutex stays held until then.
-        try { Services.TelegramReportService.Instance.SendDailyReportAsync().GetAwaiter().GetResult(); }
-        catch (Exception ex) { Services.AppLog.Write("Telegram.OnExit", ex); }
+        // A second copy, or a start whose database did not open, leaves backup and report alone.
+        if (_databaseReady)
+        {
+            try { Services.BackupService.Instance.CreateAutomaticBackupIfEnabled(); }
+            catch (Exception ex) { Services.AppLog.Write("Backup.OnExit", ex); }
+            // Blocks the UI thread until the report finishes, so the mutex stays held until then.
+            try { Services.TelegramReportService.Instance.SendDailyReportAsync().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Services.AppLog.Write("Telegram.OnExit", ex); }
+        }
         // Release comes after backup and report so a new copy cannot start while they run.
         if (_ownsMutex) _singleInstanceMutex?.ReleaseMutex();
         _singleInstanceMutex?.Dispose();

@@ -77,13 +77,13 @@ SELECT MAX(
 
         // Purchase cost: each sold item keeps the cost captured at sale
         // time (UnitCostMinor). Items recorded before cost capture existed fall
-        // back to the latest receipt unit cost on or before the sale date.
+        // back to the latest posted receipt unit cost on or before the sale date.
         var margin = Scalar("""
 SELECT COALESCE(SUM((si.Quantity-si.ReturnedQuantity) *
     COALESCE(NULLIF(si.UnitCostMinor, 0),
         (SELECT pri.UnitCostMinor FROM PurchaseReceiptItems pri
          JOIN PurchaseReceipts pr ON pr.Id=pri.PurchaseReceiptId
-         WHERE pri.ProductId=si.ProductId AND pr.CreatedAtUtc<=s.CreatedAtUtc
+         WHERE pri.ProductId=si.ProductId AND pr.Status='Posted' AND pr.CreatedAtUtc<=s.CreatedAtUtc
          ORDER BY pr.Id DESC LIMIT 1), 0)),0)
 FROM SaleItems si JOIN Sales s ON s.Id=si.SaleId
 WHERE s.CreatedAtUtc >= $from AND s.CreatedAtUtc < $to
@@ -154,7 +154,7 @@ SELECT COALESCE(p.SupplierId,0) AS SupplierIdOrZero,
            COALESCE(NULLIF(si.UnitCostMinor, 0),
                (SELECT pri.UnitCostMinor FROM PurchaseReceiptItems pri
                 JOIN PurchaseReceipts pr ON pr.Id=pri.PurchaseReceiptId
-                WHERE pri.ProductId=si.ProductId AND pr.CreatedAtUtc<=s.CreatedAtUtc
+                WHERE pri.ProductId=si.ProductId AND pr.Status='Posted' AND pr.CreatedAtUtc<=s.CreatedAtUtc
                 ORDER BY pr.Id DESC LIMIT 1), 0)),0) AS CostMinor,
        COALESCE(SUM(si.Quantity-si.ReturnedQuantity),0) AS Qty
 FROM SaleItems si

@@ -68,7 +68,8 @@ public sealed class CustomerDebtRepository
     {
         // Error codes are thrown as message strings; callers can tell the reasons apart by these
         // codes.
-        if (amount <= 0m) throw new InvalidOperationException("INVALID_AMOUNT");
+        // An amount that rounds to zero minor units counts as zero.
+        if (Math.Round(amount * 100m, MidpointRounding.AwayFromZero) <= 0m) throw new InvalidOperationException("INVALID_AMOUNT");
         if (method is not "Cash" and not "Card" and not "Card1" and not "Card2" and not "Card3")
             throw new InvalidOperationException("INVALID_PAYMENT_METHOD");
         // Rounds to whole minor units away from zero: 10.005 gives 1001, so the check against the

@@ -815,10 +815,10 @@ END;
             // Touches only products whose cost is still 0, so a run after a cost has been set
             // changes nothing.
             backfill.CommandText = """
--- Products without a cost take it from their latest purchase.
+-- Products without a cost take it from their latest purchase with a cost.
 UPDATE Products
 SET CostPriceMinor = (SELECT pri.UnitCostMinor FROM PurchaseReceiptItems pri
-                      WHERE pri.ProductId = Products.Id ORDER BY pri.Id DESC LIMIT 1)
+                      WHERE pri.ProductId = Products.Id AND pri.UnitCostMinor > 0 ORDER BY pri.Id DESC LIMIT 1)
 WHERE CostPriceMinor = 0
   AND EXISTS (SELECT 1 FROM PurchaseReceiptItems pri
               WHERE pri.ProductId = Products.Id AND pri.UnitCostMinor > 0);

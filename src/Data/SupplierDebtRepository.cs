@@ -54,8 +54,9 @@ public sealed class SupplierDebtRepository
 
     public void AddPayment(int supplierId, decimal amount, string? notes, bool fromCash = false)
     {
-        // Zero and negative amounts are rejected before any database work is done.
-        if (amount <= 0) throw new InvalidOperationException("INVALID_AMOUNT");
+        // Amounts that round to zero minor units or below are rejected before any database work is
+        // done.
+        if (ToMinorUnits(amount) <= 0) throw new InvalidOperationException("INVALID_AMOUNT");
 
         using var connection = _database.OpenConnection();
         // Reading the balance and inserting the payment share one transaction so the debt check

@@ -28,7 +28,7 @@ namespace QuaneZa.Services
             try
             {
                 using LocalPrintServer server = new();
-                PrintQueue queue = server.GetPrintQueue(printerName);
+                using PrintQueue queue = server.GetPrintQueue(printerName);
                 PrintDialog dialog = new() { PrintQueue = queue, PrintTicket = queue.DefaultPrintTicket };
                 // Falls back to 720 device-independent units when the driver reports no printable
                 // width.
@@ -45,9 +45,9 @@ namespace QuaneZa.Services
                 // Quantity is clamped to 1 to 100 labels per print.
                 for (int i = 0; i < Math.Clamp(quantity, 1, 100); i++)
                 {
-                    // Subtracting 8 leaves room for the label's 4-unit margin on each side inside
-                    // the wrap slot.
-                    panel.Children.Add(BuildLabel(product, panel.ItemWidth - 8, showPrice));
+                    // Subtracting 30 leaves room for the label's 4-unit margin, 10-unit padding and
+                    // 1-unit border on each side inside the wrap slot.
+                    panel.Children.Add(BuildLabel(product, panel.ItemWidth - 30, showPrice));
                 }
 
                 // A visual built in code is never laid out by a window, so it must be measured and

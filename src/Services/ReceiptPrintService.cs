@@ -38,7 +38,7 @@ public static class ReceiptPrintService
         try
         {
             using var server = new LocalPrintServer();
-            var queue = server.GetPrintQueue(printer.PrinterName);
+            using var queue = server.GetPrintQueue(printer.PrinterName);
             var dialog = new PrintDialog { PrintQueue = queue, PrintTicket = queue.DefaultPrintTicket };
             // Receipt width is set in millimetres but WPF measures in 1/96-inch units, so 80 mm
             // becomes 80 / 25.4 * 96 ≈ 302.4 units.

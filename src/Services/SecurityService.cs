@@ -55,7 +55,8 @@ public static class SecurityService
     public static void SetAutoLock(bool enabled, int minutes)
     {
         Settings.SetBool("security.autoLockEnabled", enabled);
-        Settings.SetInt("security.autoLockMinutes", Math.Clamp(minutes, 1, 120));
+        minutes = Math.Clamp(minutes, 1, 120);
+        Settings.SetInt("security.autoLockMinutes", minutes);
         // Resetting the idle clock stops a shorter timeout from locking the screen right after it
         // is saved.
         ResetIdle();

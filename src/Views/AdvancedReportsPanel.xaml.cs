@@ -32,10 +32,10 @@ namespace QuaneZa.Views
                 PopulateSupplierPicker();
                 Refresh();
             };
-            LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+            Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
             // The static event is unhooked on Unload so the static list does not keep this panel
-            // alive. Loaded runs again if the panel is shown again, but the language subscription
-            // is added only once, in the constructor.
+            // alive, and hooked again on each Loaded, so a panel shown again still follows the
+            // language.
             Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
         }
 

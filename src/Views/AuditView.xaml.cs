@@ -16,7 +16,7 @@ public partial class AuditView : UserControl
     {
         InitializeComponent();
         Loaded += (_, _) => Reload();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         // The language handler is static, so it is removed on unload; otherwise the unloaded view
         // would keep reloading on every language switch.
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;

@@ -17,7 +17,7 @@ public partial class CashShiftsReportView : UserControl
     {
         InitializeComponent();
         Loaded += (_, _) => Refresh();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
     }
 

@@ -147,6 +147,9 @@ public partial class CustomersView : UserControl
         catch (Exception ex)
         {
             AppLog.Write("Customers.Save", ex);
+            // The edited item was changed before the save; the list is read again so it shows
+            // what is stored.
+            Reload();
             ToastRequested?.Invoke(this, LocalizationService.Get("Customers.SaveError"));
         }
     }

@@ -20,9 +20,9 @@ public partial class DashboardView : UserControl
         // Loaded can fire again when the view is re-attached, so data reloads every time while the
         // entrance animation is guarded to run once.
         Loaded += (_, _) => { Reload(); PlayEntrance(); };
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         // Unsubscribing on Unloaded keeps the static event from holding this view alive; a later
-        // Loaded does not re-subscribe.
+        // Loaded subscribes again.
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
     }
 

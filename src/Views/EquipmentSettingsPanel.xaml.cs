@@ -74,7 +74,8 @@ public partial class EquipmentSettingsPanel : UserControl
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // Only saving checks the equipment permission; the edit buttons stay usable without it.
+        // Saving and test printing check the equipment permission; the edit buttons stay usable
+        // without it.
         if (!UserSessionService.CanManageEquipment)
         {
             ToastRequested?.Invoke(this, LocalizationService.Get("Users.AccessDenied"));
@@ -90,8 +91,14 @@ public partial class EquipmentSettingsPanel : UserControl
 
     private void TestPrint_Click(object sender, RoutedEventArgs e)
     {
-        // Test print writes the pending values into the settings with no permission check, so they
-        // stay in effect even if Save is never pressed.
+        // Test print writes the pending values into the settings, so they stay in effect even if
+        // Save is never pressed; it needs the same permission as Save.
+        if (!UserSessionService.CanManageEquipment)
+        {
+            ToastRequested?.Invoke(this, LocalizationService.Get("Users.AccessDenied"));
+            return;
+        }
+
         var settings = PrintSettingsService.Instance;
         settings.PrinterName = _printer;
         settings.ReceiptWidthMm = _width;

@@ -30,9 +30,9 @@ namespace QuaneZa.Views
                 Refresh();
             };
 
-            // Subscribed on construction and removed on Unload, so a view that is unloaded stops
-            // refreshing on language changes.
-            LocalizationService.LanguageChanged +=
+            // Subscribed on Loaded and removed on Unload, so a view that is unloaded stops
+            // refreshing on language changes and starts again when it is shown again.
+            Loaded += (_, _) => LocalizationService.LanguageChanged +=
                 LocalizationService_LanguageChanged;
 
             Unloaded += (_, _) =>

@@ -49,7 +49,10 @@ namespace QuaneZa.Views
             if (sender is Button button &&
                 button.Tag is string language)
             {
+                // A warehouse name left at its default follows the language.
+                var defaultWarehouse = WarehouseBox.Text == LocalizationService.Get("Setup.DefaultWarehouse");
                 LocalizationService.SetLanguage(language);
+                if (defaultWarehouse) WarehouseBox.Text = LocalizationService.Get("Setup.DefaultWarehouse");
                 UpdateLanguageButtons();
             }
         }

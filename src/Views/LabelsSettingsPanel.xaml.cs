@@ -25,7 +25,7 @@ public partial class LabelsSettingsPanel
         };
         // The handler is detached on Unloaded so a removed panel stops reacting to language
         // changes.
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
     }
 

@@ -23,7 +23,7 @@ namespace QuaneZa.Views
             // Build runs on Loaded rather than here because FindResource needs the control to be
             // in the visual tree for app-level brushes and styles to resolve.
             Loaded += (_, _) => Build();
-            LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+            Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
             // The handler is removed on Unloaded so a static event does not keep a closed panel
             // alive or rebuild it after it left the screen.
             Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;

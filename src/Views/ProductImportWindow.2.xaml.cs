@@ -597,7 +597,9 @@ namespace QuaneZa.Views
                 && !(Keyboard.FocusedElement is ComboBox cb && cb.IsDropDownOpen))
             {
                 e.Handled = true;
-                Close();
+                // Enter works as the Next button, and as Close once the import is done.
+                if (DoneLayer.Visibility == Visibility.Visible) Close();
+                else if (NextButton.IsEnabled) Next_Click(NextButton, e);
             }
         }
 

@@ -55,6 +55,7 @@ public partial class ProductsView : UserControl
         foreach (var product in _catalog.Products)
             product.RefreshLocalization();
         ApplyFilter();
+        UpdateSupplierFilterButtonVisual();
     }
 
     private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)

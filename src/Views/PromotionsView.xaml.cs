@@ -26,7 +26,7 @@ public partial class PromotionsView : UserControl
         InitializeComponent();
         // The list and bonus fields fill only once the control is loaded, not in the constructor.
         Loaded += (_, _) => Reload();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         // LanguageChanged is static, so the handler is removed on Unloaded to stop the static
         // event from keeping this view alive.
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
@@ -193,7 +193,8 @@ public partial class PromotionsView : UserControl
         catch
         {
             // Any exception from Save ends up here and the editor stays open with the entered
-            // values.
+            // values, while the list is read again so it shows what is stored.
+            Reload();
             ToastRequested?.Invoke(this, LocalizationService.Get("Promotions.SaveError"));
         }
     }

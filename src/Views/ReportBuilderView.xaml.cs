@@ -46,7 +46,7 @@ public partial class ReportBuilderView : UserControl
         };
         // The handler is removed on Unloaded so the static event does not keep this view alive.
         // When the language changes, the chip panels are rebuilt to pick up the new labels.
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
     }
 
@@ -530,10 +530,11 @@ public partial class ReportBuilderView : UserControl
             ExpensesList.ItemsSource = list;
             ExpensesTotalText.Text = CurrencyService.Format(list.Sum(x => x.Amount));
             ExpensesCountText.Text = list.Count.ToString();
-            // Blank categories are pooled under "Other", and groups are listed by total with the
-            // largest first.
+            // Categories are grouped by their normalized code, as the filter above compares them,
+            // so blank and unknown ones are pooled under "Other"; groups are listed by total with
+            // the largest first.
             ExpensesByCategoryList.ItemsSource = list
-                .GroupBy(x => string.IsNullOrWhiteSpace(x.Category) ? "Other" : x.Category)
+                .GroupBy(x => Models.CashMovementCategories.Normalize(x.Category))
                 .Select(g => new ExpenseCategorySummary(g.Key, g.Sum(x => x.Amount)))
                 .OrderByDescending(x => x.Total)
                 .ToList();

@@ -19,7 +19,7 @@ public partial class SecuritySettingsPanel : UserControl
     {
         InitializeComponent();
         Loaded += (_, _) => Load();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         // LanguageChanged is static, so removing the handler on Unloaded stops the static event
         // from keeping this panel alive.
         Unloaded += (_, _) =>

@@ -42,7 +42,7 @@ public partial class SuppliersView : UserControl
         // Each time the view is loaded the list is fetched again, so returning to the screen shows
         // current data.
         Loaded += (_, _) => Reload();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         // Detaching on Unloaded keeps the static event from holding this view alive after it
         // leaves the screen.
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;

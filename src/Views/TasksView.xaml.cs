@@ -27,7 +27,7 @@ public partial class TasksView : UserControl
         // Data loads on Loaded rather than in the constructor so FindResource and the named
         // controls are ready.
         Loaded += (_, _) => InitializeData();
-        LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
+        Loaded += (_, _) => LocalizationService.LanguageChanged += LocalizationService_LanguageChanged;
         Unloaded += (_, _) => LocalizationService.LanguageChanged -= LocalizationService_LanguageChanged;
     }
 

@@ -13,7 +13,7 @@ public partial class ThemeSettingsPanel : UserControl
     {
         InitializeComponent();
         Loaded += (_, _) => UpdateVisuals();
-        ThemeService.ThemeChanged += ThemeService_ThemeChanged;
+        Loaded += (_, _) => ThemeService.ThemeChanged += ThemeService_ThemeChanged;
         // Unsubscribes from the static event so an unloaded panel is not kept alive or redrawn.
         Unloaded += (_, _) => ThemeService.ThemeChanged -= ThemeService_ThemeChanged;
     }
