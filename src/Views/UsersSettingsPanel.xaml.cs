@@ -103,9 +103,9 @@ public partial class UsersSettingsPanel : UserControl
             ToastRequested?.Invoke(this, LocalizationService.Get("Users.NameRequired"));
             return;
         }
-        // A PIN of at least 4 characters is required when creating and whenever one is typed; on
-        // edit an empty PIN keeps the stored one.
-        if ((_editingId is null || pin.Length > 0) && pin.Length < 4)
+        // A PIN of at least 4 characters is only required when creating; on edit an empty PIN is
+        // allowed.
+        if (_editingId is null && pin.Length < 4)
         {
             ToastRequested?.Invoke(this, LocalizationService.Get("Users.PinRequired"));
             return;
