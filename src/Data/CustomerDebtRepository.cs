@@ -66,15 +66,14 @@ public sealed class CustomerDebtRepository
 
     public void AddPayment(long customerId, decimal amount, string method, string notes)
     {
+        // Rounds to whole minor units away from zero: 10.005 gives 1001, so the checks against zero
+        // and against the debt use the same value that is written.
+        var amountMinor = (long)Math.Round(amount * 100m, MidpointRounding.AwayFromZero);
         // Error codes are thrown as message strings; callers can tell the reasons apart by these
         // codes.
-        // An amount that rounds to zero minor units counts as zero.
-        if (Math.Round(amount * 100m, MidpointRounding.AwayFromZero) <= 0m) throw new InvalidOperationException("INVALID_AMOUNT");
+        if (amountMinor <= 0) throw new InvalidOperationException("INVALID_AMOUNT");
         if (method is not "Cash" and not "Card" and not "Card1" and not "Card2" and not "Card3")
             throw new InvalidOperationException("INVALID_PAYMENT_METHOD");
-        // Rounds to whole minor units away from zero: 10.005 gives 1001, so the check against the
-        // debt uses the same value that is written.
-        var amountMinor = (long)Math.Round(amount * 100m, MidpointRounding.AwayFromZero);
         using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
         long debtMinor;
