@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace QuaneZa.Services
 {
-    /// <summary>Tracks whether a clean installation still needs the first-run wizard (9.8).</summary>
+    /// <summary>Tracks whether a clean installation still needs the first-run wizard.</summary>
     public sealed class FirstRunService
     {
         public static FirstRunService Instance { get; } = new();
@@ -23,7 +23,7 @@ namespace QuaneZa.Services
                     return true;
                 }
                 // An existing installation won: if any business data is present the wizard must
-                // stay out of the way entirely (9.8.9, 9.8.13).
+                // stay out of the way entirely.
                 try
                 {
                     using SqliteConnection connection = DatabaseService.Instance.OpenConnection();

@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 namespace QuaneZa.Services
 {
-    /// <summary>Prints barcode labels to the configured printer (9.7). The same visual tree is used
+    /// <summary>Prints barcode labels to the configured printer. The same visual tree is used
     /// for the preview and for the printed label, so what the operator sees is what is printed.</summary>
     public static class LabelPrintService
     {
