@@ -29,7 +29,7 @@ namespace QuaneZa.Services
     public static class ExcelTableReader
     {
         private const int MaxColumns = 60;
-        private static int MaxRows => 50000;
+        private const int MaxRows = ProductImportService.MaxRows;
 
         /// <summary>
         /// FileShare.ReadWrite lets the file be read while a spreadsheet program still holds it
