@@ -21,7 +21,7 @@ public partial class AboutSettingsPanel : UserControl
     {
         var asm = Assembly.GetExecutingAssembly();
         VersionText.Text = asm.GetName().Version?.ToString(3) ?? "1.0.0";
-        SchemaText.Text = "v12";
+        SchemaText.Text = $"v{DatabaseService.CurrentSchemaVersion}";
         ThemeText.Text = ThemeService.Mode.ToString();
         LanguageText.Text = LocalizationService.CurrentLanguage;
         OsText.Text = Environment.OSVersion.VersionString;
