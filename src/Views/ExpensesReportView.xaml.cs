@@ -177,7 +177,7 @@ namespace QuaneZa.Views
                     x.MovementType == "Expense")
                 .GroupBy(x =>
                     string.IsNullOrWhiteSpace(x.Category)
-                        ? "Other"
+                        ? CashMovementCategories.Other
                         : x.Category)
                 .Select(g =>
                     new ExpenseCategorySummary(
