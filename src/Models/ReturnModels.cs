@@ -21,7 +21,7 @@ public sealed class ReturnSaleInfo
     public string SaleType { get; init; } = "Retail";
     public string ShiftNumber { get; init; } = string.Empty;
     public string PromoCode { get; init; } = string.Empty;
-    public long WarehouseId { get; init; } = 1;
+    public long WarehouseId { get; init; } = Data.DatabaseService.DefaultWarehouseId;
     public decimal AlreadyReturned { get; init; }
 
     public string DateText => CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
