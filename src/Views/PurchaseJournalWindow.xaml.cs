@@ -77,8 +77,8 @@ namespace QuaneZa.Views
             SummaryRowsText.Text = _lines.Count.ToString();
             // Totals are summed in decimal after converting the quantity, so costs and prices are
             // not rounded through double arithmetic.
-            SummaryCostText.Text = CurrencyService.Format(_lines.Sum(x => x.UnitCost * (decimal)x.Quantity));
-            SummaryRetailText.Text = CurrencyService.Format(_lines.Sum(x => x.RetailPrice * (decimal)x.Quantity));
+            SummaryCostText.Text = CurrencyService.Format(_lines.Sum(x => x.UnitCost * x.Quantity));
+            SummaryRetailText.Text = CurrencyService.Format(_lines.Sum(x => x.RetailPrice * x.Quantity));
         }
 
         private void UpdateSubtitle()

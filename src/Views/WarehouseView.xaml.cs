@@ -170,8 +170,8 @@ public partial class WarehouseView : UserControl
         UnitsText.Text = list.Sum(x => x.Quantity).ToString();
         // The totals cover the filtered rows only. For example, 4 units at 2.50 retail plus 2
         // units at 10.00 gives 30.00.
-        ValueText.Text = CurrencyService.Format(list.Sum(x => (decimal)x.Quantity * x.RetailPrice));
-        CostValueText.Text = CurrencyService.Format(list.Sum(x => (decimal)x.Quantity * x.CostPrice));
+        ValueText.Text = CurrencyService.Format(list.Sum(x => x.Quantity * x.RetailPrice));
+        CostValueText.Text = CurrencyService.Format(list.Sum(x => x.Quantity * x.CostPrice));
     }
 
     // ── Category filter ────────────────────────────────────
