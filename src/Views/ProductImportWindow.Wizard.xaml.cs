@@ -479,7 +479,7 @@ namespace QuaneZa.Views
                     updateExisting,
                     UserSessionService.CurrentUser?.Id);
 
-                var result = _repository.Execute(_plan, 1L, info);
+                var result = _repository.Execute(_plan, DatabaseService.DefaultWarehouseId, info);
 
                 // Logged only after Execute returns. An exception from Execute skips both the
                 // audit entry and the done layer.

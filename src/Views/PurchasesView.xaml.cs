@@ -25,7 +25,7 @@ namespace QuaneZa.Views
         private SupplierItem? _selectedSupplier;
         private System.Collections.Generic.List<SupplierItem> _suppliers = new();
         private System.Collections.Generic.List<WarehouseItem> _warehouses = new();
-        private long _selectedWarehouseId = 1;
+        private long _selectedWarehouseId = DatabaseService.DefaultWarehouseId;
         private string _paymentStatus = "Paid";
         public event EventHandler<string>? ToastRequested;
 

@@ -28,7 +28,7 @@ public partial class SalesView : UserControl, INotifyPropertyChanged
     private bool _catalogVisible;
     private bool _suppressCatalogReset;
     private List<WarehouseItem> _warehouses = new();
-    private long _selectedWarehouseId = 1;
+    private long _selectedWarehouseId = DatabaseService.DefaultWarehouseId;
 
     public ObservableCollection<ProductItem> FilteredProducts { get; } = new();
     public ObservableCollection<CartLine> Cart { get; } = new();

@@ -69,7 +69,7 @@ public partial class WarehouseView : UserControl
         // Falls back to id 1 when nothing is selected yet. If the previous id is no longer listed,
         // it tries the default warehouse, then the first one. With an empty list the selection
         // stays null and ReloadCurrent does nothing.
-        var previous = _selectedWarehouse?.Id ?? 1;
+        var previous = _selectedWarehouse?.Id ?? DatabaseService.DefaultWarehouseId;
         Warehouses.Clear();
         foreach (var item in _repository.GetWarehouses(true))
             Warehouses.Add(item);
