@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WpfControls = System.Windows.Controls;
 
 namespace QuaneZa.Views
 {
