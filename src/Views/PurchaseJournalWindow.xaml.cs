@@ -95,10 +95,10 @@ namespace QuaneZa.Views
 
         private void UpdateFilterButtons()
         {
-            var gold = (Brush)FindResource("PrimaryGradientBrush");
+            var primary = (Brush)FindResource("PrimaryGradientBrush");
             var surface = (Brush)FindResource("ControlSurfaceBrush");
             var white = Brushes.White;
-            var dark = (Brush)FindResource("InkBrush");
+            var ink = (Brush)FindResource("InkBrush");
 
             foreach (var item in new[]
             {
@@ -109,8 +109,8 @@ namespace QuaneZa.Views
             })
             {
                 var isActive = _filter == item.tag;
-                item.btn.Background = isActive ? gold : surface;
-                item.btn.Foreground = isActive ? white : dark;
+                item.btn.Background = isActive ? primary : surface;
+                item.btn.Foreground = isActive ? white : ink;
             }
         }
 
