@@ -274,11 +274,10 @@ namespace QuaneZa.Views
                     options.Add(new ColumnOption(c, name));
                 }
 
-                ColumnOption first;
                 // Option 0 is always the placeholder with index -1, so a guessed column c sits at
                 // options[c + 1]. AutoMap must return indexes below ColumnCount, or this lookup
                 // throws.
-                first = guessed.TryGetValue(field, out var g) ? options[g + 1] : options[0];
+                var first = guessed.TryGetValue(field, out var g) ? options[g + 1] : options[0];
 
                 _rows.Add(new MappingRow(field,
                     LocalizationService.Get(ExcelTableReader.FieldKey(field)),
