@@ -69,7 +69,7 @@ public partial class WarehouseView : UserControl
         // Falls back to id 1 when nothing is selected yet. If the previous id is no longer listed,
         // it tries the default warehouse, then the first one. With an empty list the selection
         // stays null and ReloadCurrent does nothing.
-        var previous = _selectedWarehouse?.Id ?? 1;
+        var previous = _selectedWarehouse?.Id ?? DatabaseService.DefaultWarehouseId;
         Warehouses.Clear();
         foreach (var item in _repository.GetWarehouses(true))
             Warehouses.Add(item);
@@ -170,8 +170,8 @@ public partial class WarehouseView : UserControl
         UnitsText.Text = list.Sum(x => x.Quantity).ToString();
         // The totals cover the filtered rows only. For example, 4 units at 2.50 retail plus 2
         // units at 10.00 gives 30.00.
-        ValueText.Text = CurrencyService.Format(list.Sum(x => (decimal)x.Quantity * x.RetailPrice));
-        CostValueText.Text = CurrencyService.Format(list.Sum(x => (decimal)x.Quantity * x.CostPrice));
+        ValueText.Text = CurrencyService.Format(list.Sum(x => x.Quantity * x.RetailPrice));
+        CostValueText.Text = CurrencyService.Format(list.Sum(x => x.Quantity * x.CostPrice));
     }
 
     // ── Category filter ────────────────────────────────────

@@ -274,11 +274,10 @@ namespace QuaneZa.Views
                     options.Add(new ColumnOption(c, name));
                 }
 
-                ColumnOption first;
                 // Option 0 is always the placeholder with index -1, so a guessed column c sits at
                 // options[c + 1]. AutoMap must return indexes below ColumnCount, or this lookup
                 // throws.
-                first = guessed.TryGetValue(field, out var g) ? options[g + 1] : options[0];
+                var first = guessed.TryGetValue(field, out var g) ? options[g + 1] : options[0];
 
                 _rows.Add(new MappingRow(field,
                     LocalizationService.Get(ExcelTableReader.FieldKey(field)),
@@ -479,7 +478,7 @@ namespace QuaneZa.Views
                     updateExisting,
                     UserSessionService.CurrentUser?.Id);
 
-                var result = _repository.Execute(_plan, 1L, info);
+                var result = _repository.Execute(_plan, DatabaseService.DefaultWarehouseId, info);
 
                 // Logged only after Execute returns. An exception from Execute skips both the
                 // audit entry and the done layer.
