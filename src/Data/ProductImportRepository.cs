@@ -75,7 +75,7 @@ LEFT JOIN ProductBarcodes pb ON pb.ProductId = p.Id;";
     /// Запись журнала (<see cref="WriteLog"/>) пишется в том же соединении и
     /// в той же транзакции, что и сами изменения.
     /// </summary>
-    public ProductImportResult Execute(ProductImportPlan plan, long warehouseId = 1, ImportLogInfo log = null)
+    public ProductImportResult Execute(ProductImportPlan plan, long warehouseId = DatabaseService.DefaultWarehouseId, ImportLogInfo log = null)
     {
         int added = 0;
         int updated = 0;

@@ -64,7 +64,7 @@ public sealed class ProductRepository
     /// Stock is read for one warehouse only; a product with no balance row there shows 0 rather
     /// than being left out.
     /// </summary>
-    public IReadOnlyList<ProductItem> GetAllActive(long warehouseId = 1)
+    public IReadOnlyList<ProductItem> GetAllActive(long warehouseId = DatabaseService.DefaultWarehouseId)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
@@ -132,7 +132,7 @@ public sealed class ProductRepository
     }
 
     public ProductItem AddCustom(string name, string sku, string barcode, string category, string variant, decimal retailPrice, decimal wholesalePrice, int stock,
-                                 int wholesaleMinQuantity = 5, decimal costPrice = 0m, long warehouseId = 1)
+                                 int wholesaleMinQuantity = 5, decimal costPrice = 0m, long warehouseId = DatabaseService.DefaultWarehouseId)
     {
         using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
@@ -181,7 +181,7 @@ public sealed class ProductRepository
     }
 
     public void UpdateCustom(ProductItem product, string name, string sku, string barcode, string category, string variant, decimal retailPrice, decimal wholesalePrice, int stock,
-                             int wholesaleMinQuantity = 5, decimal? costPrice = null, long warehouseId = 1)
+                             int wholesaleMinQuantity = 5, decimal? costPrice = null, long warehouseId = DatabaseService.DefaultWarehouseId)
     {
         using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
@@ -342,7 +342,7 @@ public sealed class ProductRepository
                                     SqliteTransaction transaction,
                                     long productId,
                                     int stock,
-                                    long warehouseId = 1)
+                                    long warehouseId = DatabaseService.DefaultWarehouseId)
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;

@@ -23,7 +23,7 @@ public sealed class PurchaseRepository
     /// Uses warehouse 1, marks the receipt fully paid and records no cash drawer movement.
     /// </summary>
     public string PostReceipt(int supplierId, IEnumerable<PurchaseLineItem> lines)
-        => PostReceipt(supplierId, lines, 1, "Paid", null);
+        => PostReceipt(supplierId, lines, DatabaseService.DefaultWarehouseId, "Paid", null);
 
     public string PostReceipt(int supplierId, IEnumerable<PurchaseLineItem> lines, long warehouseId,
         string paymentStatus, decimal? paidAmount, bool paidFromCash = false)

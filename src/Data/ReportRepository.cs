@@ -109,7 +109,7 @@ WHERE s.CreatedAtUtc >= $from AND s.CreatedAtUtc < $to
         {
             // lowStockCount counts the main sales warehouse only.
             command.CommandText = "SELECT COUNT(*) FROM StockBalances WHERE WarehouseId=$warehouse AND Quantity <= 5;";
-            command.Parameters.AddWithValue("$warehouse", 1L);
+            command.Parameters.AddWithValue("$warehouse", DatabaseService.DefaultWarehouseId);
             lowStockCount = Convert.ToInt32(command.ExecuteScalar() ?? 0, System.Globalization.CultureInfo.InvariantCulture);
         }
 

@@ -204,7 +204,7 @@ LIMIT 300;
         var originalBonusEarned = 0;
         var originalSubtotal = 0L;
         var fullyReturned = 0L;
-        long warehouseId = 1;
+        long warehouseId = DatabaseService.DefaultWarehouseId;
         var salePaymentMethod = string.Empty;
         using (var get = connection.CreateCommand())
         {

@@ -21,7 +21,7 @@ public sealed class SalesRepository
         IReadOnlyCollection<SaleLineData> lines,
         string paymentMethod,
         long? customerId = null,
-        decimal discountPercent = 0) => CompleteSale(lines, paymentMethod, warehouseId: 1, "Retail", customerId, discountPercent);
+        decimal discountPercent = 0) => CompleteSale(lines, paymentMethod, warehouseId: DatabaseService.DefaultWarehouseId, "Retail", customerId, discountPercent);
 
     /// <summary>
     /// All money is handled as long minor units (value × 100). Decimal amounts are only rebuilt for

@@ -48,7 +48,7 @@ public sealed class WarehouseRepository
     /// supplierId null means no filter, 0 means products with no supplier, and a positive value
     /// filters to that supplier.
     /// </summary>
-    public IReadOnlyList<StockRecord> GetStock(long warehouseId = 1, int? supplierId = null)
+    public IReadOnlyList<StockRecord> GetStock(long warehouseId = DatabaseService.DefaultWarehouseId, int? supplierId = null)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
@@ -92,7 +92,7 @@ public sealed class WarehouseRepository
     }
 
 
-    public IReadOnlyList<StockMovementRecord> GetRecentMovements(long warehouseId = 1, int limit = 40)
+    public IReadOnlyList<StockMovementRecord> GetRecentMovements(long warehouseId = DatabaseService.DefaultWarehouseId, int limit = 40)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
