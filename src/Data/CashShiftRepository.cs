@@ -75,7 +75,7 @@ SELECT last_insert_rowid();
             tx.Commit();
             return id;
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             throw new InvalidOperationException("SHIFT_ALREADY_OPEN", ex);
         }
