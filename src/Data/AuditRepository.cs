@@ -33,7 +33,7 @@ public sealed class AuditRepository
         // the entry later reads as 'System'.
         command.Parameters.AddWithValue(
             "$userId",
-            (object?)(UserSessionService.CurrentUser?.Id is > 0 ? UserSessionService.CurrentUser.Id : DBNull.Value));
+            UserSessionService.CurrentUser?.Id is > 0 ? UserSessionService.CurrentUser.Id : DBNull.Value);
 
         command.Parameters.AddWithValue("$action", actionCode);
         command.Parameters.AddWithValue("$entityType", entityType ?? string.Empty);

@@ -124,7 +124,7 @@ public sealed class ProductRepository
                 reader.GetInt32(13),
                 reader.GetInt32(14),
                 FromMinorUnits(reader.GetInt64(15)),
-                reader.IsDBNull(16) ? null : (int?)reader.GetInt32(16),
+                reader.IsDBNull(16) ? null : reader.GetInt32(16),
                 reader.IsDBNull(17) ? null : reader.GetString(17)));
         }
 

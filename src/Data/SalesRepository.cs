@@ -126,13 +126,13 @@ public sealed class SalesRepository
         }
         // Bonus points are compared one-to-one with minor units. Example: an amount of 10000 with
         // a 30% cap allows 3000 points.
-        var allowedSpend = (int)Math.Min(int.MaxValue, decimal.Round(checked(amountMinor * (long)bonusMaxSpendPercent) / 100m, 0, MidpointRounding.AwayFromZero));
+        var allowedSpend = (int)Math.Min(int.MaxValue, decimal.Round(checked(amountMinor * bonusMaxSpendPercent) / 100m, 0, MidpointRounding.AwayFromZero));
         // Points are spent only on request, and never more than the balance or the cap.
         var bonusUsedPoints = useMaximumBonus ? Math.Max(0, Math.Min(currentBonus, allowedSpend)) : 0;
         var payableMinor = Math.Max(0L, amountMinor - bonusUsedPoints);
         // Points are earned only with a customer, and on the amount left after bonus spending.
         // Example: 7000 payable at 5% earns 350.
-        var bonusEarnedPoints = customerId is null ? 0 : (int)Math.Min(int.MaxValue, decimal.Round(checked(payableMinor * (long)bonusEarnPercent) / 100m, 0, MidpointRounding.AwayFromZero));
+        var bonusEarnedPoints = customerId is null ? 0 : (int)Math.Min(int.MaxValue, decimal.Round(checked(payableMinor * bonusEarnPercent) / 100m, 0, MidpointRounding.AwayFromZero));
         // The recorded total discount includes spent bonus points, so SubtotalMinor minus
         // DiscountMinor equals TotalMinor.
         var recordedDiscountMinor = customerDiscountMinor + promotionDiscountMinor + bonusUsedPoints;

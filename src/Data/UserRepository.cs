@@ -99,8 +99,8 @@ public sealed class UserRepository
         command.Parameters.AddWithValue("$role", roleCode);
         // Hash and salt are bound as blobs so VerifyPin can cast the columns straight back to byte
         // arrays.
-        command.Parameters.Add("$hash", SqliteType.Blob).Value = (object)hash;
-        command.Parameters.Add("$salt", SqliteType.Blob).Value = (object)salt;
+        command.Parameters.Add("$hash", SqliteType.Blob).Value = hash;
+        command.Parameters.Add("$salt", SqliteType.Blob).Value = salt;
         command.Parameters.AddWithValue("$active", isActive ? 1 : 0);
         command.Parameters.AddWithValue("$mustChange", mustChangePin ? 1 : 0);
         return Convert.ToInt64(command.ExecuteScalar());
@@ -153,8 +153,8 @@ public sealed class UserRepository
                     PinHash = $hash, PinSalt = $salt, MustChangePinAtLogin = 0, UpdatedAtUtc = CURRENT_TIMESTAMP
                 WHERE Id = $id;
                 """;
-            command.Parameters.Add("$hash", SqliteType.Blob).Value = (object)hash;
-            command.Parameters.Add("$salt", SqliteType.Blob).Value = (object)salt;
+            command.Parameters.Add("$hash", SqliteType.Blob).Value = hash;
+            command.Parameters.Add("$salt", SqliteType.Blob).Value = salt;
         }
         command.Parameters.AddWithValue("$id", id);
         command.Parameters.AddWithValue("$name", displayName.Trim());
