@@ -92,12 +92,11 @@ ORDER BY si.Id;
             var custName = itemReader.IsDBNull(3) ? null : itemReader.GetString(3);
             var custVariant = itemReader.IsDBNull(5) ? null : itemReader.GetString(5);
             var originalUnitPriceMinor = itemReader.GetInt64(8);
-            var originalSubtotal = subtotal;
             // Spreads the sale-level discount over each unit in proportion to total over subtotal,
             // rounded half away from zero. Example: unit 250, total 1800, subtotal 2000 gives 225.
             // With a zero subtotal the original price is kept to avoid dividing by zero.
-            var effectiveUnitPriceMinor = originalSubtotal > 0m
-                ? (long)decimal.Round(originalUnitPriceMinor * (total / originalSubtotal), 0, MidpointRounding.AwayFromZero)
+            var effectiveUnitPriceMinor = subtotal > 0m
+                ? (long)decimal.Round(originalUnitPriceMinor * (total / subtotal), 0, MidpointRounding.AwayFromZero)
                 : originalUnitPriceMinor;
 
             lines.Add(new ReturnLineItem
