@@ -67,18 +67,18 @@ CAST(ROUND(COALESCE(SUM((si.Quantity - si.ReturnedQuantity) * si.UnitPriceMinor 
         // Supplier debt ignores the date range: it is all posted receipts' unpaid balance minus
         // all supplier payments, clamped at zero by MAX so overpayment never shows as negative
         // debt.
-        using var costCommand = connection.CreateCommand();
-        costCommand.CommandText = """
+        using var supplierDebtCommand = connection.CreateCommand();
+        supplierDebtCommand.CommandText = """
 SELECT MAX(
     COALESCE((SELECT SUM(TotalMinor-PaidMinor) FROM PurchaseReceipts WHERE Status='Posted'),0)
     - COALESCE((SELECT SUM(AmountMinor) FROM SupplierPayments),0), 0);
 """;
-        var supplierDebt = Convert.ToInt64(costCommand.ExecuteScalar() ?? 0L);
+        var supplierDebt = Convert.ToInt64(supplierDebtCommand.ExecuteScalar() ?? 0L);
 
         // Purchase cost: each sold item keeps the cost captured at sale
         // time (UnitCostMinor). Items recorded before cost capture existed fall
         // back to the latest posted receipt unit cost on or before the sale date.
-        var margin = Scalar("""
+        var cost = Scalar("""
 SELECT COALESCE(SUM((si.Quantity-si.ReturnedQuantity) *
     COALESCE(NULLIF(si.UnitCostMinor, 0),
         (SELECT pri.UnitCostMinor FROM PurchaseReceiptItems pri
@@ -95,7 +95,7 @@ WHERE s.CreatedAtUtc >= $from AND s.CreatedAtUtc < $to
         return new AdvancedReportSnapshot
         {
             Sales = sales / 100m,
-            Margin = (sales - margin) / 100m,
+            Margin = (sales - cost) / 100m,
             Discounts = discounts / 100m,
             Returns = returns / 100m,
             Bonuses = bonuses,
