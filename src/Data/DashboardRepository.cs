@@ -36,7 +36,7 @@ public sealed class DashboardRepository
         // Supplier debt is all unpaid amounts on posted purchase receipts less every supplier
         // payment, floored at zero so overpayment never shows as a negative debt. Example: 50000
         // owed, 62000 paid gives 0, not -12000.
-        var debt = ScalarMoney(connection, """
+        var supplierDebt = ScalarMoney(connection, """
             SELECT MAX(
                 COALESCE((SELECT SUM(TotalMinor-PaidMinor) FROM PurchaseReceipts WHERE Status='Posted'),0)
                 - COALESCE((SELECT SUM(AmountMinor) FROM SupplierPayments),0), 0);
@@ -102,8 +102,8 @@ public sealed class DashboardRepository
             {
                 // A custom name wins; otherwise the localized name key is used, and the SKU when
                 // the key is blank (the query turns a null key into '').
-                var key = reader.IsDBNull(1) ? null : reader.GetString(1);
-                var name = key ?? (string.IsNullOrWhiteSpace(reader.GetString(0)) ? reader.GetString(2) : LocalizationService.Get(reader.GetString(0)));
+                var customName = reader.IsDBNull(1) ? null : reader.GetString(1);
+                var name = customName ?? (string.IsNullOrWhiteSpace(reader.GetString(0)) ? reader.GetString(2) : LocalizationService.Get(reader.GetString(0)));
                 topProducts.Add(new DashboardProductItem
                 {
                     Name = name,
@@ -154,7 +154,7 @@ public sealed class DashboardRepository
             AverageCheck = receiptCount == 0 ? 0 : sales / receiptCount,
             ReturnsToday = refunds,
             ReturnsCountToday = refundCount,
-            SupplierDebt = debt,
+            SupplierDebt = supplierDebt,
             LowStockCount = lowStock,
             ActivePromotions = activePromotions,
             TopProducts = topProducts,
