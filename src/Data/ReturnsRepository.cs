@@ -202,7 +202,7 @@ LIMIT 300;
         var originalBonusUsed = 0;
         var originalBonusEarned = 0;
         var originalSubtotal = 0L;
-        var fullyReturned = 0L;
+        var alreadyReturned = 0L;
         long warehouseId = DatabaseService.DefaultWarehouseId;
         var salePaymentMethod = string.Empty;
         using (var get = connection.CreateCommand())
@@ -218,7 +218,7 @@ LIMIT 300;
             originalBonusUsed = read.GetInt32(2);
             originalBonusEarned = read.GetInt32(3);
             originalSubtotal = read.GetInt64(4);
-            fullyReturned = read.GetInt64(5);
+            alreadyReturned = read.GetInt64(5);
             warehouseId = read.GetInt64(6);
             salePaymentMethod = read.GetString(7);
         }
@@ -251,7 +251,7 @@ LIMIT 300;
         }
 
         // What is still refundable on the sale, never below zero.
-        var returnable = Math.Max(0L, originalTotal - fullyReturned);
+        var returnable = Math.Max(0L, originalTotal - alreadyReturned);
         var lineTotals = lineValues.Select(x => x.Price * x.Quantity).ToArray();
         var requestedTotal = lineTotals.Sum();
         using (var remainingQuery = connection.CreateCommand())
@@ -282,13 +282,13 @@ LIMIT 300;
         // refunded by refundMethod alone.
         if (salePaymentMethod == "Debt" && customerId.HasValue)
         {
-            var activeDebt = customerId.GetValueOrDefault();
+            var activeCustomerId = customerId.GetValueOrDefault();
             long currentDebt;
             using (var debtQuery = connection.CreateCommand())
             {
                 debtQuery.Transaction = transaction;
                 debtQuery.CommandText = "SELECT COALESCE(DebtMinor,0) FROM Customers WHERE Id=$id;";
-                debtQuery.Parameters.AddWithValue("$id", activeDebt);
+                debtQuery.Parameters.AddWithValue("$id", activeCustomerId);
                 currentDebt = Convert.ToInt64(debtQuery.ExecuteScalar(), CultureInfo.InvariantCulture);
             }
 
@@ -443,17 +443,17 @@ WHERE Id = $saleId;
                 var ratio = Math.Clamp((decimal)requestedTotal / originalTotal, 0m, 1m);
                 var restoreBonus = (int)decimal.Round(originalBonusUsed * ratio, 0, MidpointRounding.AwayFromZero);
                 var reverseBonus = (int)decimal.Round(originalBonusEarned * ratio, 0, MidpointRounding.AwayFromZero);
-                using (var cb = connection.CreateCommand())
+                using (var bonusUpdate = connection.CreateCommand())
                 {
-                    cb.Transaction = transaction;
+                    bonusUpdate.Transaction = transaction;
                     // Earned points are removed first and floored at zero before spent points are
                     // added back, so a customer who already used earned points does not go
                     // negative.
-                    cb.CommandText = "UPDATE Customers SET BonusPoints=MAX(0,BonusPoints-$reverse)+$restore, UpdatedAtUtc=CURRENT_TIMESTAMP WHERE Id=$id;";
-                    cb.Parameters.AddWithValue("$reverse", reverseBonus);
-                    cb.Parameters.AddWithValue("$restore", restoreBonus);
-                    cb.Parameters.AddWithValue("$id", activeCustomerId);
-                    cb.ExecuteNonQuery();
+                    bonusUpdate.CommandText = "UPDATE Customers SET BonusPoints=MAX(0,BonusPoints-$reverse)+$restore, UpdatedAtUtc=CURRENT_TIMESTAMP WHERE Id=$id;";
+                    bonusUpdate.Parameters.AddWithValue("$reverse", reverseBonus);
+                    bonusUpdate.Parameters.AddWithValue("$restore", restoreBonus);
+                    bonusUpdate.Parameters.AddWithValue("$id", activeCustomerId);
+                    bonusUpdate.ExecuteNonQuery();
                 }
                 if (restoreBonus > 0)
                     InsertBonus(connection, transaction, activeCustomerId, sale.SaleId, restoreBonus, "ReturnSpendRestore", number);
