@@ -32,7 +32,7 @@ public sealed class ReportBuilderRepository
         // receipt with subtotal 20.00 and total 18.00 counts as 9.00. Cost falls back to the
         // latest purchase price recorded at or before the sale when the stored unit cost is zero.
         // A supplierId of 0 selects products without a supplier, and null selects all.
-        const string fallbackSql = @"
+        const string sql = @"
 SELECT p.Id,
        COALESCE(NULLIF(p.CustomName,''), NULLIF(p.NameKey,''), p.Sku) AS Name,
        p.CategoryKey, p.CustomCategory,
@@ -62,7 +62,7 @@ ORDER BY RevenueMinor DESC;";
 
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
-        command.CommandText = fallbackSql;
+        command.CommandText = sql;
         command.Parameters.AddWithValue("$from", fromUtc);
         command.Parameters.AddWithValue("$to", toUtc);
         // A null filter is sent as DBNull so that "$supplierId IS NULL" matches and no supplier
