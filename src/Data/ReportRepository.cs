@@ -100,8 +100,8 @@ WHERE s.CreatedAtUtc >= $from AND s.CreatedAtUtc < $to
                 // through Convert rather than GetInt64.
                 var discountedRevenue = Convert.ToDecimal(reader.GetValue(0), System.Globalization.CultureInfo.InvariantCulture) / 100m;
                 unitsSold = Convert.ToInt32(reader.GetValue(1), System.Globalization.CultureInfo.InvariantCulture);
-                var discountedCost = Convert.ToDecimal(reader.GetValue(2), System.Globalization.CultureInfo.InvariantCulture) / 100m;
-                grossProfit = discountedRevenue - discountedCost;
+                var cost = Convert.ToDecimal(reader.GetValue(2), System.Globalization.CultureInfo.InvariantCulture) / 100m;
+                grossProfit = discountedRevenue - cost;
             }
         }
 
