@@ -154,7 +154,7 @@ ORDER BY Id DESC;
         while (reader.Read())
         {
             long id = reader.GetInt64(0);
-            string name = reader.GetString(1), nameAz = reader.GetString(2), type = reader.GetString(3), scope = reader.GetString(4);
+            string nameRu = reader.GetString(1), nameAz = reader.GetString(2), type = reader.GetString(3), scope = reader.GetString(4);
             long? productId = reader.IsDBNull(5) ? null : reader.GetInt64(5);
             string category = reader.GetString(6), promoCodeText = reader.GetString(7);
             decimal percent = Convert.ToDecimal(reader.GetDouble(8), CultureInfo.InvariantCulture);
@@ -190,7 +190,7 @@ ORDER BY Id DESC;
             // Id first, so on a tie the most recently created promotion wins. A zero discount
             // never replaces Empty.
             if (discount > best.DiscountMinor)
-                best = new PromotionEvaluation(id, LocalizationService.CurrentLanguage == "az-AZ" ? nameAz : name, promoCodeText, discount);
+                best = new PromotionEvaluation(id, LocalizationService.CurrentLanguage == "az-AZ" ? nameAz : nameRu, promoCodeText, discount);
         }
         return best;
     }
