@@ -828,12 +828,12 @@ CREATE INDEX IF NOT EXISTS IX_Sales_UserId ON Sales(UserId);
             backfill.ExecuteNonQuery();
         }
 
-        using (var command2 = connection.CreateCommand())
+        using (var ledgerCommand = connection.CreateCommand())
         {
-            command2.Transaction = transaction;
+            ledgerCommand.Transaction = transaction;
             // The ledger table is created after Customers.DebtMinor is ensured, because the
             // opening-balance insert reads that column.
-            command2.CommandText = """
+            ledgerCommand.CommandText = """
 CREATE TABLE IF NOT EXISTS CustomerDebtTransactions (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     CustomerId INTEGER NOT NULL,
@@ -858,7 +858,7 @@ FROM Customers c
 WHERE c.DebtMinor <> 0
   AND NOT EXISTS (SELECT 1 FROM CustomerDebtTransactions t WHERE t.CustomerId = c.Id);
 """;
-            command2.ExecuteNonQuery();
+            ledgerCommand.ExecuteNonQuery();
         }
 
         EnsureColumn(connection, transaction, "CashMovements", "Category", "TEXT NULL");
