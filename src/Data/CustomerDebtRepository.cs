@@ -102,44 +102,44 @@ public sealed class CustomerDebtRepository
                 shiftId = Convert.ToInt64(v, CultureInfo.InvariantCulture);
         }
         if (shiftId is null) throw new InvalidOperationException("SHIFT_NOT_OPEN");
-        using (var c = connection.CreateCommand())
+        using (var debtUpdate = connection.CreateCommand())
         {
-            c.Transaction = transaction;
-            c.CommandText = "UPDATE Customers SET DebtMinor = DebtMinor - $amount, UpdatedAtUtc = CURRENT_TIMESTAMP WHERE Id = $id;";
-            c.Parameters.AddWithValue("$amount", amountMinor);
-            c.Parameters.AddWithValue("$id", customerId);
-            c.ExecuteNonQuery();
+            debtUpdate.Transaction = transaction;
+            debtUpdate.CommandText = "UPDATE Customers SET DebtMinor = DebtMinor - $amount, UpdatedAtUtc = CURRENT_TIMESTAMP WHERE Id = $id;";
+            debtUpdate.Parameters.AddWithValue("$amount", amountMinor);
+            debtUpdate.Parameters.AddWithValue("$id", customerId);
+            debtUpdate.ExecuteNonQuery();
         }
-        using (var i = connection.CreateCommand())
+        using (var history = connection.CreateCommand())
         {
-            i.Transaction = transaction;
-            i.CommandText = """
+            history.Transaction = transaction;
+            history.CommandText = """
                 INSERT INTO CustomerDebtTransactions (CustomerId, TypeCode, AmountMinor, PaymentMethod, CashShiftId, Notes, CreatedAtUtc)
                 VALUES ($customerId, 'Payment', $amount, $method, $shiftId, $notes, CURRENT_TIMESTAMP);
                 """;
-            i.Parameters.AddWithValue("$customerId", customerId);
+            history.Parameters.AddWithValue("$customerId", customerId);
             // The history row is stored negative because it lowers the debt; the cash movement
             // below stays positive as money taken in.
-            i.Parameters.AddWithValue("$amount", -amountMinor);
-            i.Parameters.AddWithValue("$method", method);
-            i.Parameters.AddWithValue("$shiftId", shiftId.Value);
-            i.Parameters.AddWithValue("$notes", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : notes.Trim());
-            i.ExecuteNonQuery();
+            history.Parameters.AddWithValue("$amount", -amountMinor);
+            history.Parameters.AddWithValue("$method", method);
+            history.Parameters.AddWithValue("$shiftId", shiftId.Value);
+            history.Parameters.AddWithValue("$notes", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : notes.Trim());
+            history.ExecuteNonQuery();
         }
         // Only cash payments add a drawer deposit to the shift; card payments are recorded in the
         // debt history only.
         if (method == "Cash")
         {
-            using var cc = connection.CreateCommand();
-            cc.Transaction = transaction;
-            cc.CommandText = """
+            using var cashDeposit = connection.CreateCommand();
+            cashDeposit.Transaction = transaction;
+            cashDeposit.CommandText = """
                 INSERT INTO CashMovements (CashShiftId, MovementType, AmountMinor, Notes, PaymentMethod, CreatedAtUtc)
                 VALUES ($shiftId, 'Deposit', $amount, $notes, 'Cash', CURRENT_TIMESTAMP);
                 """;
-            cc.Parameters.AddWithValue("$shiftId", shiftId.Value);
-            cc.Parameters.AddWithValue("$amount", amountMinor);
-            cc.Parameters.AddWithValue("$notes", "Customer debt payment: " + customerName);
-            cc.ExecuteNonQuery();
+            cashDeposit.Parameters.AddWithValue("$shiftId", shiftId.Value);
+            cashDeposit.Parameters.AddWithValue("$amount", amountMinor);
+            cashDeposit.Parameters.AddWithValue("$notes", "Customer debt payment: " + customerName);
+            cashDeposit.ExecuteNonQuery();
         }
         // Until this commit, a failure at any step leaves debt, history and cash movements
         // unchanged.
