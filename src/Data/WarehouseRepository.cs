@@ -144,17 +144,17 @@ public sealed class WarehouseRepository
             // INSUFFICIENT_STOCK.
             if (Convert.ToInt32(check.ExecuteScalar() ?? 0, CultureInfo.InvariantCulture) < quantity) throw new InvalidOperationException("INSUFFICIENT_STOCK");
         }
-        using var h = connection.CreateCommand();
-        h.Transaction = tx;
-        h.CommandText = "INSERT INTO StockTransfers (TransferNumber, FromWarehouseId, ToWarehouseId, Status, CreatedAtUtc) VALUES ($n, $from, $to, 'Posted', CURRENT_TIMESTAMP); SELECT last_insert_rowid();";
-        h.Parameters.AddWithValue("$n", number); h.Parameters.AddWithValue("$from", fromWarehouseId); h.Parameters.AddWithValue("$to", toWarehouseId);
-        var transferId = Convert.ToInt64(h.ExecuteScalar(), CultureInfo.InvariantCulture);
-        using (var i = connection.CreateCommand())
+        using var header = connection.CreateCommand();
+        header.Transaction = tx;
+        header.CommandText = "INSERT INTO StockTransfers (TransferNumber, FromWarehouseId, ToWarehouseId, Status, CreatedAtUtc) VALUES ($n, $from, $to, 'Posted', CURRENT_TIMESTAMP); SELECT last_insert_rowid();";
+        header.Parameters.AddWithValue("$n", number); header.Parameters.AddWithValue("$from", fromWarehouseId); header.Parameters.AddWithValue("$to", toWarehouseId);
+        var transferId = Convert.ToInt64(header.ExecuteScalar(), CultureInfo.InvariantCulture);
+        using (var item = connection.CreateCommand())
         {
-            i.Transaction = tx;
-            i.CommandText = "INSERT INTO StockTransferItems (StockTransferId, ProductId, Quantity) VALUES ($t,$p,$q);";
-            i.Parameters.AddWithValue("$t", transferId); i.Parameters.AddWithValue("$p", productId); i.Parameters.AddWithValue("$q", quantity);
-            i.ExecuteNonQuery();
+            item.Transaction = tx;
+            item.CommandText = "INSERT INTO StockTransferItems (StockTransferId, ProductId, Quantity) VALUES ($t,$p,$q);";
+            item.Parameters.AddWithValue("$t", transferId); item.Parameters.AddWithValue("$p", productId); item.Parameters.AddWithValue("$q", quantity);
+            item.ExecuteNonQuery();
         }
         // Both balances and both movement rows use the same transfer Id, so history can be traced
         // back to StockTransfers.
