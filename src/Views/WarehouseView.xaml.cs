@@ -333,7 +333,7 @@ public partial class WarehouseView : UserControl
             // The new warehouse becomes the selection, and ReloadWarehouses below keeps it by id.
             _selectedWarehouse = _repository.AddWarehouse(code, nameRu, nameAz);
         }
-        catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 19)
+        catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             ToastRequested?.Invoke(this, LocalizationService.Get("Warehouse.CodeExists"));
             return;
